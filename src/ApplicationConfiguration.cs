@@ -5,6 +5,5 @@ internal static class ApplicationConfiguration
         System.Windows.Forms.Application.EnableVisualStyles();
         // Must run before the first window is created, or this call throws.
         System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
-        System.Windows.Forms.Application.SetHighDpiMode(System.Windows.Forms.HighDpiMode.SystemAware);
     }
 }

@@ -8,7 +8,7 @@ namespace TorvaDor;
 
 public static class BackupWorker
 {
-    private static string Home => Environment.GetEnvironmentVariable("PELRERIA_BACKUP_HOME")
+    internal static string Home => Environment.GetEnvironmentVariable("PELRERIA_BACKUP_HOME")
         ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "TorvaDor");
     private static string StateFile => Path.Combine(Home, "state.json");
     private static string SettingsFile => Path.Combine(Home, "settings.json");
@@ -234,7 +234,7 @@ public static class BackupWorker
             // tool and cloud check.
             if (!dryRun && !explicitOffline) throw new InvalidOperationException("--confirm-offline required");
             if (!dryRun && (!File.Exists(cfg.RcloneExe) || !File.Exists(cfg.RcloneConfig))) throw new FileNotFoundException("Missing rclone authorization");
-            string sz = @"C:\Program Files\7-Zip\7z.exe";
+            string sz = Environment.GetEnvironmentVariable("PELRERIA_7ZIP_EXE") ?? @"C:\Program Files\7-Zip\7z.exe";
             if (!dryRun && !File.Exists(sz)) throw new FileNotFoundException("Missing 7-Zip");
             // Authorisation is checked once before any base is processed, so a broken remote fails
             // the whole run as FATAL.
@@ -264,7 +264,7 @@ public static class BackupWorker
                     // This is only a probe. Opening with FileShare.None fails while another
                     // process holds the file open. The stream is closed right away, so nothing is
                     // locked during archiving.
-                    await using var busy = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.None);
+                    using var busy = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.None);
                 }
                 catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
                 {

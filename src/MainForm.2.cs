@@ -50,7 +50,7 @@ public sealed partial class MainForm : Form
         var snapshot = TaskSetup.Inspect("PelreRia Backup Manager");
         taskStatusLabel.Text = "Windows: " + snapshot.Description;
         // Extra telemetry is added only when the inspection failed.
-        if (snapshot.Presence == TaskSetup.TaskPresence.Failed)
+        if (snapshot.Presence == TaskSetup.TaskPresence.Unavailable)
             taskStatusLabel.Text += Environment.NewLine + TaskTelemetry.Describe();
         taskStatusLabel.ForeColor = snapshot.Presence == TaskSetup.TaskPresence.AccessDenied ? ColorTranslator.FromHtml("#A45B16") : UiArtwork.Ink;
         // The repair button is offered only when the task exists but its state can't be read.
@@ -87,9 +87,9 @@ public sealed partial class MainForm : Form
         try
         {
             taskStatusLabel.Text = "Устанавливаю задание... Подтвердите UAC Windows.";
-            var myExe = Environment.ProcessPath ?? "";
-            // Only a process file named TorvaDor.exe is accepted. When started through dotnet,
-            // ProcessPath points to the dotnet host instead.
+            var myExe = Application.ExecutablePath;
+            // Only an application file named TorvaDor.exe is accepted, the name the task script
+            // copies and runs.
             if (!Path.GetFileName(myExe).Equals("TorvaDor.exe", StringComparison.OrdinalIgnoreCase))
                 throw new InvalidOperationException("Установите автономный EXE; запуск через dotnet не поддерживает установку задания.");
             await TaskSetup.InstallAsync(settings, myExe);
@@ -255,7 +255,7 @@ public sealed partial class MainForm : Form
         if (MessageBox.Show("Создать новую копию базы сейчас?\n\n" + db.Name + "\n" + db.Directory + "\n\nАрхив будет загружен на Яндекс.Диск, даже если база не изменялась. Применится выбранная ротация версий.\n\nВажно: убедитесь, что все пользователи завершили работу с базой 1С. Краткая проверка доступности файла не гарантирует согласованную копию.", "Загрузить резервную копию", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes) return;
         // The backup runs in a separate copy of this same executable, which writes the log and
         // progress files read below.
-        var exe = Environment.ProcessPath;
+        var exe = Application.ExecutablePath;
         if (string.IsNullOrEmpty(exe) || !File.Exists(exe)) { MessageBox.Show("Не удалось определить путь к приложению.", "Ошибка"); return; }
         grid.Enabled = false; BeginManualProgress(db.Name); db.Status = "↑ ЗАГРУЖАЕТСЯ..."; binding.ResetBindings(false); Log("Ручной бэкап: " + db.Name + " → " + settings.CloudFolder);
         try

@@ -241,7 +241,6 @@ public sealed partial class MainForm : Form
         wizard.Controls.Add(row);
         importConfigText = new TextBox { Left = 20, Top = 136, Width = 948, Height = 90, Multiline = true,
             ScrollBars = ScrollBars.Vertical, Font = new Font("Consolas", 9.1F),
-            PlaceholderText = "Вставьте содержимое [yandex] или полный путь к rclone.conf. Поле очистится после импорта.",
             BackColor = ColorTranslator.FromHtml("#F9FBFF") };
         importConfigText.AllowDrop = true;
         // Only file drops show the copy cursor. DragDrop imports only when exactly one file is
@@ -411,7 +410,7 @@ public sealed partial class MainForm : Form
             // A registered scheduled task does not pick up this import on its own. The user is
             // told to reinstall the schedule.
             var systemTask = TaskSetup.Inspect("PelreRia Backup Manager");
-            if (systemTask.Presence == TaskPresence.Registered)
+            if (systemTask.Presence == TaskSetup.TaskPresence.Installed)
             {
                 MessageBox.Show("Конфигурация сохранена. Задание от SYSTEM использует отдельную копию.\n" +
                     "Откройте «Расписание» и повторно нажмите «Установить расписание» для обновления задания.",

@@ -206,7 +206,7 @@ public sealed partial class MainForm : Form
         Add("", txtConfig);
         var buttons = new FlowLayoutPanel { Width = 1010, Height = 52 };
         buttons.Controls.Add(MakeButton("Проверить облако", async () => await CheckCloudAsync(), 170));
-        buttons.Controls.Add(MakeButton("Настроить rclone", async () => await ConfigureCloudAsync(), 170));
+        buttons.Controls.Add(MakeButton("Настроить rclone", OpenRcloneConfig, 170));
         buttons.Controls.Add(MakeButton("Сохранить", SaveFields, 160));
         layout.Controls.Add(buttons);
         cloudStatus.AutoSize = true; cloudStatus.Text = "Облако ещё не проверено"; cloudStatus.Padding = new Padding(12);
@@ -291,7 +291,7 @@ public sealed partial class MainForm : Form
         });
         var buttons = new FlowLayoutPanel { Width = 1000, Height = 60, WrapContents = false };
         buttons.Controls.Add(MakeButton("Сохранить", SaveFields, 145));
-        buttons.Controls.Add(MakeButton("Установить расписание", async () => await ScheduleAsync(), 245));
+        buttons.Controls.Add(MakeButton("Установить расписание", async () => await InstallScheduleAsync(), 245));
         buttons.Controls.Add(MakeButton("Обновить статус", RefreshTaskInfo, 180));
         buttons.Controls.Add(MakeButton("Планировщик Windows", () => Process.Start(new ProcessStartInfo("taskschd.msc") { UseShellExecute = true }), 205));
         layout.Controls.Add(buttons);
@@ -303,7 +303,7 @@ public sealed partial class MainForm : Form
         taskRepairButton.Text = "Исправить доступ к заданию";
         taskRepairButton.Width = 270; taskRepairButton.Height = 43;
         taskRepairButton.Visible = false;
-        taskRepairButton.Click += async (_, _) => await ScheduleAsync();
+        taskRepairButton.Click += async (_, _) => await RepairTaskAccessAsync();
         layout.Controls.Add(taskRepairButton);
         RefreshTaskInfo();
     }

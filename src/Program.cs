@@ -260,4 +260,61 @@ namespace TorvaDor {
     public sealed class CloudVersion { public string Remote { get; set; } = ""; public long ArchiveBytes { get; set; } public string UploadedAt { get; set; } = ""; }
     public sealed class CloudRecord { public string Name { get; set; } = ""; public string Remote { get; set; } = ""; public long Size { get; set; } public long ModifiedTicks { get; set; } public long ArchiveBytes { get; set; } public string UploadedAt { get; set; } = "";
         public List<CloudVersion> Versions { get; set; } = new(); }
+    /// <summary>
+    /// Settings shared by the window and the worker through settings.json in the backup home.
+    /// </summary>
+    public sealed class BackupSettings {
+        public string Client { get; set; } = "";
+        public string CloudFolder { get; set; } = "backup/Новый клиент";
+        public string TempFolder { get; set; } = Path.Combine(Path.GetTempPath(),"TorvaDor");
+        /// <summary>Start time of the scheduled task, "ЧЧ:ММ".</summary>
+        public string Schedule { get; set; } = "02:00";
+        /// <summary>daily, three-days, weekly or monthly.</summary>
+        public string Frequency { get; set; } = "daily";
+        public int RetentionVersions { get; set; } = 3;
+        public string RcloneExe { get; set; } = Path.Combine(RcloneProvisioner.UserToolsDirectory,"rclone.exe");
+        public string RcloneConfig { get; set; } = RcloneProvisioner.PrivateConfigPath;
+        public List<BaseInfo> Bases { get; set; } = new();
+    }
+    public sealed class BaseInfo {
+        public string Name { get; set; } = "";
+        public string Directory { get; set; } = "";
+        /// <summary>The "Копировать" checkbox: only enabled bases are backed up.</summary>
+        public bool Enabled { get; set; } = true;
+        /// <summary>The "Проверка" column.</summary>
+        public string Status { get; set; } = "";
+    }
+    /// <summary>
+    /// Writes the worker's stage and percent to manual-progress.json, which the window polls from
+    /// another process.
+    /// </summary>
+    public static class ProgressWriter {
+        private static string? file;
+        public static void Begin(string home) { file=System.IO.Path.Combine(home,"manual-progress.json"); }
+        public static void Update(string stage,int? percent,string details) {
+            if(file is null) return;
+            // Written to a side file and moved over the target, so a reader never sees half a file.
+            // Progress is advisory: a failed write is skipped and the next update tries again.
+            var tmp=file+".new";
+            try { File.WriteAllText(tmp,JsonSerializer.Serialize(new{Stage=stage,Percent=percent,Details=details}),new UTF8Encoding(false)); File.Move(tmp,file,true); }
+            catch(IOException) {} catch(UnauthorizedAccessException) {}
+        }
+    }
+    public static class Program {
+        /// <summary>
+        /// With --run the same exe is the backup worker and returns its exit code; otherwise it
+        /// opens the window.
+        /// </summary>
+        [STAThread]
+        public static int Main(string[] args) {
+            if(args.Contains("--run")) {
+                int only=Array.IndexOf(args,"--only");
+                return BackupWorker.ExecuteAsync(args.Contains("--dry-run"),args.Contains("--confirm-offline"),
+                    only>=0 && only+1<args.Length ? args[only+1] : "",args.Contains("--force")).GetAwaiter().GetResult();
+            }
+            ApplicationConfiguration.Initialize();
+            Application.Run(new MainForm());
+            return 0;
+        }
+    }
 }

@@ -222,4 +222,31 @@ try {
         return GetTaskStatus();
     }
 }
+
+/// <summary>
+/// What can be told about the scheduled task when the Task Scheduler itself can't be read: its
+/// last run from the status report that the task's worker writes.
+/// </summary>
+public static class TaskTelemetry
+{
+    public static string Describe()
+    {
+        var last = BackupReport.ReadLatest(TaskSetup.ProgramDirectory);
+        return last is null ? "Отчёт задания не найден: автоматических запусков ещё не было." : "Последний запуск задания: " + Describe(last);
+    }
+
+    public static string Describe(BackupRunSummary run)
+    {
+        string result = run.Result switch
+        {
+            "SUCCESS" => "успешно",
+            "PARTIAL_FAILURE" => "с ошибками",
+            "FATAL" => "сбой",
+            "RUNNING" => "выполняется",
+            _ => run.Result
+        };
+        return $"{run.StartedAt} · {result} · загружено {run.UploadedCount}, без изменений {run.UnchangedCount}, " +
+               $"занято {run.BusyCount}, ошибок {run.FailedCount}" + (run.LastError.Length > 0 ? " · " + run.LastError : "");
+    }
+}
 #endregion
