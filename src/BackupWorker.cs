@@ -58,10 +58,10 @@ public static class BackupWorker
                 for (int i = 0; i < count; i++)
                 {
                     char ch = buffer[i];
-                    // CR and LF both end a line, and empty lines are skipped. A CRLF pair
-                    // therefore gives one line, and each CR-only progress refresh becomes its own
-                    // line.
-                    if (ch == '\r' || ch == '\n')
+                    // CR, LF and backspace all end a line, and empty lines are skipped. A CRLF
+                    // pair therefore gives one line, and each progress refresh, CR-only or
+                    // 7-Zip's backspace-erased one, becomes its own line.
+                    if (ch == '\r' || ch == '\n' || ch == '\b')
                     {
                         if (line.Length == 0) continue;
                         string text = line.ToString();

@@ -89,7 +89,7 @@ public sealed partial class MainForm : Form
         homeJournal.Columns.Add("Описание", 1000);
         stageRoadmap = new Label { ForeColor = UiArtwork.Muted, BackColor = Color.White,
             Text = "● Подготовка    →    ○ Архивация    →    ○ Загрузка    →    ○ Готово" };
-        cancelOperation = new Button { Text = "Отмена", Visible = false };
+        cancelOperation = new Button { Text = "Отмена", Visible = false, Padding = Padding.Empty, Font = new Font("Segoe UI", 8.5f) };
         cancelOperation.Click += (_, _) =>
         {
             // The worker polls this file while 7-Zip or rclone runs and stops the current step.

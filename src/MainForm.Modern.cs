@@ -36,15 +36,15 @@ public sealed partial class MainForm : Form
         var description = match.Success ? cleaned[(match.Index + match.Length)..].Trim() : cleaned.Trim();
         var level = "Информация";
 
-        // The first matching keyword wins, and it is tested on the raw message, not the reworded
-        // one. A line holding both ARCHIVE and FAILED is labelled as archiving, and FINISHED only
-        // counts when no error keyword is present.
+        // The first matching keyword wins. A line holding both ARCHIVE and FAILED is labelled as
+        // archiving. Error keywords are tested on the reworded text, so "FINISHED errors=0",
+        // reworded as success, counts as finished, while any other FINISHED line is an error.
         if (message.Contains("ARCHIVE", StringComparison.OrdinalIgnoreCase)) level = "Архивация";
         else if (message.Contains("UPLOADED", StringComparison.OrdinalIgnoreCase)) level = "Облако";
         else if (message.Contains("ROTATED", StringComparison.OrdinalIgnoreCase)) level = "Ротация";
-        else if (message.Contains("FAILED", StringComparison.OrdinalIgnoreCase) ||
-                 message.Contains("ERROR", StringComparison.OrdinalIgnoreCase) ||
-                 message.Contains("FATAL", StringComparison.OrdinalIgnoreCase)) level = "Ошибка";
+        else if (cleaned.Contains("FAILED", StringComparison.OrdinalIgnoreCase) ||
+                 cleaned.Contains("ERROR", StringComparison.OrdinalIgnoreCase) ||
+                 cleaned.Contains("FATAL", StringComparison.OrdinalIgnoreCase)) level = "Ошибка";
         else if (message.Contains("FINISHED", StringComparison.OrdinalIgnoreCase)) level = "Завершено";
         else if (message.Contains("BUSY", StringComparison.OrdinalIgnoreCase)) level = "Занято";
         else if (message.Contains("START", StringComparison.OrdinalIgnoreCase)) level = "Запуск";

@@ -308,6 +308,9 @@ namespace TorvaDor {
         [STAThread]
         public static int Main(string[] args) {
             if(args.Contains("--run")) {
+                // Each tool's two output pipes hold a blocking pool thread while it runs; spare
+                // threads keep the cancel-file and time-limit checks going beside them.
+                ThreadPool.SetMinThreads(8,8);
                 int only=Array.IndexOf(args,"--only");
                 return BackupWorker.ExecuteAsync(args.Contains("--dry-run"),args.Contains("--confirm-offline"),
                     only>=0 && only+1<args.Length ? args[only+1] : "",args.Contains("--force")).GetAwaiter().GetResult();
