@@ -17,8 +17,13 @@ public sealed class TestHome : IDisposable
     public string Disk => Path.Combine(Root, "disk");
     public string Config => Path.Combine(Root, "rclone.conf");
 
+    /// <summary>The repository's stubs/, with the powershell.exe shim.</summary>
+    public static readonly string Stubs = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "..", "stubs"));
+
     public TestHome()
     {
+        var path = Environment.GetEnvironmentVariable("PATH") ?? "";
+        if (!path.Split(Path.PathSeparator).Contains(Stubs)) Environment.SetEnvironmentVariable("PATH", Stubs + Path.PathSeparator + path);
         Directory.CreateDirectory(Home);
         Directory.CreateDirectory(Disk);
         File.WriteAllText(Config, "[yandex]\ntype = yandex\ntoken = {\"access_token\":\"test\"}\n");
