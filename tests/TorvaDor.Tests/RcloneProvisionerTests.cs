@@ -22,18 +22,18 @@ public sealed class RcloneProvisionerTests : IDisposable
     }
 
     [Fact]
-    public void InstallFromLocalArchivePutsWorkingRcloneIntoUserTools()
+    public async Task InstallFromLocalArchivePutsWorkingRcloneIntoUserTools()
     {
-        var installed = RcloneProvisioner.InstallAsync(Archive("rclone-v1.68.0-windows-amd64/rclone.exe")).GetAwaiter().GetResult();
+        var installed = await RcloneProvisioner.InstallAsync(Archive("rclone-v1.68.0-windows-amd64/rclone.exe"));
 
         Assert.Equal(Path.Combine(home.Root, "data", "TorvaDor", "Tools", "rclone", "rclone.exe"), installed);
         Assert.True(File.Exists(installed));
     }
 
     [Fact]
-    public void InstallFailsWhenArchiveHoldsNoRclone()
+    public async Task InstallFailsWhenArchiveHoldsNoRclone()
     {
-        var error = Assert.Throws<IOException>(() => RcloneProvisioner.InstallAsync(Archive("readme.txt")).GetAwaiter().GetResult());
+        var error = await Assert.ThrowsAsync<IOException>(() => RcloneProvisioner.InstallAsync(Archive("readme.txt")));
         Assert.StartsWith("Не удалось установить rclone.", error.Message);
     }
 
@@ -57,10 +57,10 @@ public sealed class RcloneProvisionerTests : IDisposable
     }
 
     [Fact]
-    public void CheckReachesStandInAndFailsForMissingFile()
+    public async Task CheckReachesStandInAndFailsForMissingFile()
     {
-        Assert.True(RcloneProvisioner.CheckAsync("/usr/bin/rclone", home.Config).GetAwaiter().GetResult());
-        Assert.False(RcloneProvisioner.CheckAsync("/usr/bin/rclone", Path.Combine(home.Root, "missing.conf")).GetAwaiter().GetResult());
+        Assert.True(await RcloneProvisioner.CheckAsync("/usr/bin/rclone", home.Config));
+        Assert.False(await RcloneProvisioner.CheckAsync("/usr/bin/rclone", Path.Combine(home.Root, "missing.conf")));
     }
 }
 
@@ -78,11 +78,11 @@ public sealed class TaskSetupTests : IDisposable
     }
 
     [Fact]
-    public void InstallStagesTaskSettingsAndEndsInScriptErrorWithoutWindows()
+    public async Task InstallStagesTaskSettingsAndEndsInScriptErrorWithoutWindows()
     {
         var exe = typeof(MainForm).Assembly.Location;
 
-        var error = Assert.Throws<InvalidOperationException>(() => TaskSetup.InstallAsync(Valid(), exe).GetAwaiter().GetResult());
+        var error = await Assert.ThrowsAsync<InvalidOperationException>(() => TaskSetup.InstallAsync(Valid(), exe));
 
         Assert.StartsWith("Установка задания завершилась с кодом 1", error.Message);
         var staged = JsonDocument.Parse(File.ReadAllText(Path.Combine(home.Root, "data", "TorvaDor", "TaskSetup", "task-settings.json"))).RootElement;
@@ -94,14 +94,14 @@ public sealed class TaskSetupTests : IDisposable
     [InlineData("2:00", true, "backup/Test")]
     [InlineData("02:00", false, "backup/Test")]
     [InlineData("02:00", true, "clients/Test")]
-    public void InstallRefusesBadTimeNoEnabledBaseOrFolderOutsideBackup(string time, bool enabled, string folder)
+    public async Task InstallRefusesBadTimeNoEnabledBaseOrFolderOutsideBackup(string time, bool enabled, string folder)
     {
         var settings = Valid();
         settings.Schedule = time;
         settings.Bases[0].Enabled = enabled;
         settings.CloudFolder = folder;
 
-        Assert.Throws<InvalidOperationException>(() => TaskSetup.InstallAsync(settings, typeof(MainForm).Assembly.Location).GetAwaiter().GetResult());
+        await Assert.ThrowsAsync<InvalidOperationException>(() => TaskSetup.InstallAsync(settings, typeof(MainForm).Assembly.Location));
         Assert.False(Directory.Exists(Path.Combine(home.Root, "data", "TorvaDor", "TaskSetup")));
     }
 }
