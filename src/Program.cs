@@ -239,7 +239,7 @@ namespace TorvaDor {
         /// The content is written to a ".new" file and moved over the target, so the target is
         /// never written in place.
         /// </summary>
-        private static void SafeWrite(string target,string content) { Directory.CreateDirectory(Path.GetDirectoryName(target)!); var tmp=target+".new"; File.WriteAllText(tmp,content,new UTF8Encoding(false)); File.Move(tmp,target,true); }
+        internal static void SafeWrite(string target,string content) { Directory.CreateDirectory(Path.GetDirectoryName(target)!); var tmp=target+".new"; File.WriteAllText(tmp,content,new UTF8Encoding(false)); File.Move(tmp,target,true); }
         public static BackupRunSummary? ReadLatest(string localHome,string? expectedClient=null) {
             // Whichever of the shared and local files was written most recently is tried first.
             // Unreadable or malformed files are skipped, and null is returned if neither
@@ -290,13 +290,12 @@ namespace TorvaDor {
     /// </summary>
     public static class ProgressWriter {
         private static string? file;
-        public static void Begin(string home) { file=System.IO.Path.Combine(home,"manual-progress.json"); }
+        public static void Begin(string home) { file=Path.Combine(home,"manual-progress.json"); }
         public static void Update(string stage,int? percent,string details) {
             if(file is null) return;
-            // Written to a side file and moved over the target, so a reader never sees half a file.
+            // SafeWrite moves a side file over the target, so a reader never sees half a file.
             // Progress is advisory: a failed write is skipped and the next update tries again.
-            var tmp=file+".new";
-            try { File.WriteAllText(tmp,JsonSerializer.Serialize(new{Stage=stage,Percent=percent,Details=details}),new UTF8Encoding(false)); File.Move(tmp,file,true); }
+            try { BackupReport.SafeWrite(file,JsonSerializer.Serialize(new{Stage=stage,Percent=percent,Details=details})); }
             catch(IOException) {} catch(UnauthorizedAccessException) {}
         }
     }
