@@ -58,9 +58,15 @@ public sealed class TestHome : IDisposable
 
     /// <summary>
     /// The worker as the exe's Main runs it, off this thread: a window made here installs a UI
-    /// context that a blocked wait would never pump.
+    /// context that a blocked wait would never pump. A plain wait may run the task inline, on
+    /// this thread, so the wait is on its handle.
     /// </summary>
-    public static int Worker(params string[] args) => Task.Run(() => Program.Main(args)).GetAwaiter().GetResult();
+    public static int Worker(params string[] args)
+    {
+        var run = Task.Run(() => Program.Main(args));
+        ((IAsyncResult)run).AsyncWaitHandle.WaitOne();
+        return run.Result;
+    }
 
     /// <summary>Pumps the window's messages until the task ends, as the UI thread would.</summary>
     public static void Pump(Task task)
