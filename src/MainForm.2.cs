@@ -266,10 +266,9 @@ public sealed partial class MainForm : Form
             foreach (var part in new[] { "--run", "--confirm-offline", "--force", "--only", db.Directory }) psi.ArgumentList.Add(part);
             using var process = Process.Start(psi) ?? throw new InvalidOperationException("Не удалось запустить обработчик копирования");
             await process.WaitForExitAsync();
-            var logsDir = Path.Combine(appHome, "Logs");
             // The log with the latest LastWriteTimeUtc is taken to be this run's log. If there are
             // no logs, the text is empty and the success check fails.
-            var latest = Directory.Exists(logsDir) ? new DirectoryInfo(logsDir).GetFiles("backup_*.log").OrderByDescending(x => x.LastWriteTimeUtc).FirstOrDefault() : null;
+            var latest = NewestLog();
             var log = latest is not null ? File.ReadAllText(latest.FullName) : "";
             // Success needs both exit code 0 and an "UPLOADED <name>" line in the newest
             // backup_*.log. A clean exit whose log lacks that line still counts as a failure.

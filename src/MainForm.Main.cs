@@ -119,10 +119,16 @@ public sealed partial class MainForm : Form
         UpdateFooter();
     }
 
-    private string[] ReadNewestLog()
+    /// <summary>The worker's log with the latest LastWriteTimeUtc, or null when there are no logs.</summary>
+    private FileInfo? NewestLog()
     {
         var dir = new DirectoryInfo(Path.Combine(appHome, "Logs"));
-        var latest = dir.Exists ? dir.GetFiles("backup_*.log").OrderByDescending(x => x.LastWriteTimeUtc).FirstOrDefault() : null;
+        return dir.Exists ? dir.GetFiles("backup_*.log").OrderByDescending(x => x.LastWriteTimeUtc).FirstOrDefault() : null;
+    }
+
+    private string[] ReadNewestLog()
+    {
+        var latest = NewestLog();
         if (latest is null) return [];
         // The worker may still be writing this log, so it is read with shared access.
         using var reader = new StreamReader(new FileStream(latest.FullName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete), Encoding.UTF8);
