@@ -266,6 +266,8 @@ public sealed partial class MainForm : Form
             foreach (var part in new[] { "--run", "--confirm-offline", "--force", "--only", db.Directory }) psi.ArgumentList.Add(part);
             using var process = Process.Start(psi) ?? throw new InvalidOperationException("Не удалось запустить обработчик копирования");
             await process.WaitForExitAsync();
+            // The worker has saved its final report by now; the card shows that run's result.
+            RefreshDashboard();
             // The log with the latest LastWriteTimeUtc is taken to be this run's log. If there are
             // no logs, the text is empty and the success check fails.
             var latest = NewestLog();
