@@ -268,6 +268,8 @@ public sealed partial class MainForm : Form
             await process.WaitForExitAsync();
             // The worker has saved its final report by now; the card shows that run's result.
             RefreshDashboard();
+            // A cancel request lives only as long as the manual run it was made for.
+            File.Delete(Path.Combine(appHome, "cancel.request"));
             // The log with the latest LastWriteTimeUtc is taken to be this run's log. If there are
             // no logs, the text is empty and the success check fails.
             var latest = NewestLog();
