@@ -13,6 +13,8 @@ public static class BackupWorker
     private static string StateFile => Path.Combine(Home, "state.json");
     private static string SettingsFile => Path.Combine(Home, "settings.json");
     private static readonly JsonSerializerOptions Opt = new() { WriteIndented = true, PropertyNameCaseInsensitive = true };
+    // Set at the start of each run: only the window's forced run of one directory heeds its cancel file.
+    private static bool cancellable;
     private static string Safe(string name)
     {
         // Invalid file-name characters become "_". The result is cut to 75 characters, and a blank
@@ -94,9 +96,9 @@ public static class BackupWorker
             Task finished = p.WaitForExitAsync(cts.Token);
             while (!finished.IsCompleted)
             {
-                // The cancel file is polled every 250 ms. The throw below lands in this method's
-                // own catch, which rethrows it as a cancellation.
-                if (File.Exists(Path.Combine(Home, "cancel.request")))
+                // In a cancellable run the cancel file is polled every 250 ms. The throw below lands
+                // in this method's own catch, which rethrows it as a cancellation.
+                if (cancellable && File.Exists(Path.Combine(Home, "cancel.request")))
                 {
                     if (!p.HasExited) p.Kill(true);
                     throw new OperationCanceledException("Backup was cancelled by the user");
@@ -113,7 +115,7 @@ public static class BackupWorker
             if (!p.HasExited) p.Kill(true);
             // A cancel file means user cancellation. Otherwise the only other source of
             // OperationCanceledException is the time limit, reported as a timeout.
-            if (File.Exists(Path.Combine(Home, "cancel.request"))) throw new OperationCanceledException("User cancelled the backup operation");
+            if (cancellable && File.Exists(Path.Combine(Home, "cancel.request"))) throw new OperationCanceledException("User cancelled the backup operation");
             throw new TimeoutException("Timed out: " + Path.GetFileName(exe));
         }
     }
@@ -204,6 +206,8 @@ public static class BackupWorker
         using StreamWriter log = new(Path.Combine(logPath, $"backup_{DateTime.Now:yyyy-MM-dd_HH-mm-ss}.log"), false, Encoding.UTF8) { AutoFlush = true };
         void Log(string s) { string line = $"{DateTime.Now:yyyy-MM-dd HH:mm:ss} {s}"; log.WriteLine(line); Console.WriteLine(line); }
         BackupRunSummary? summary = null;
+        bool ownsProgress = force && !dryRun && !string.IsNullOrWhiteSpace(onlyDirectory);
+        cancellable = ownsProgress;
         try
         {
             BackupSettings cfg = File.Exists(SettingsFile) ? JsonSerializer.Deserialize<BackupSettings>(File.ReadAllText(SettingsFile), Opt) ?? new() : new();
@@ -219,7 +223,6 @@ public static class BackupWorker
             // Progress and the cancel file are handled only for a forced, non-dry run of one
             // directory. A leftover cancel request is removed first so it cannot stop this run at
             // once.
-            bool ownsProgress = force && !dryRun && !string.IsNullOrWhiteSpace(onlyDirectory);
             if (ownsProgress)
             {
                 string cancelFile = Path.Combine(Home, "cancel.request");
@@ -229,6 +232,7 @@ public static class BackupWorker
             }
             var selected = cfg.Bases.Where(b => b.Enabled
                 && (string.IsNullOrEmpty(onlyDirectory) || string.Equals(b.Directory, onlyDirectory, StringComparison.OrdinalIgnoreCase))).ToList();
+            summary.SelectedCount = selected.Count;
             int errors = 0; string yadisk = "yandex:" + Cloud(cfg.CloudFolder);
             // A real run also needs the explicit offline confirmation flag. Dry runs skip every
             // tool and cloud check.
@@ -399,6 +403,7 @@ public static class BackupWorker
                 summary.FinishedAt = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
                 BackupReport.Save(Home, summary);
             }
+            if (ownsProgress) ProgressWriter.Update("Ошибка", null, ex.Message);
             Log("FATAL " + ex.Message); return 2;
         }
     }

@@ -164,10 +164,11 @@ public sealed partial class MainForm : Form
                 // output buffer.
                 var stdout = proc.StandardOutput.ReadToEndAsync();
                 var stderr = proc.StandardError.ReadToEndAsync();
-                // After 55 s the wait throws OperationCanceledException, which the outer catch
-                // shows as a connection error.
+                // After 55 s rclone is stopped and the wait's OperationCanceledException goes on
+                // to the outer catch, which shows it as a connection error.
                 using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(55));
-                await proc.WaitForExitAsync(cts.Token);
+                try { await proc.WaitForExitAsync(cts.Token); }
+                catch(OperationCanceledException) { if(!proc.HasExited) proc.Kill(true); throw; }
                 int code = proc.ExitCode;
                 string output = await stdout;
                 string error = await stderr;
@@ -284,7 +285,9 @@ public sealed partial class MainForm : Form
             e.Graphics.FillRectangle(b,r);
             using var circle = new SolidBrush(Color.FromArgb(78,255,255,255));
             e.Graphics.FillEllipse(circle,Width-165,15,150,150);
-            e.Graphics.DrawString("1С",new Font("Segoe UI",12f),new SolidBrush(ColorTranslator.FromHtml("#A9C9FF")),Width-95,42);
+            using var font = new Font("Segoe UI",12f);
+            using var ink = new SolidBrush(ColorTranslator.FromHtml("#A9C9FF"));
+            e.Graphics.DrawString("1С",font,ink,Width-95,42);
         };
 
         var logo = header.Controls.OfType<PictureBox>().FirstOrDefault();
@@ -368,10 +371,11 @@ public sealed partial class MainForm : Form
             using var child = Process.Start(psi)!;
             var stdout = child.StandardOutput.ReadToEndAsync();
             var stderr = child.StandardError.ReadToEndAsync();
-            // This uses a shorter 35 s cap than the manual check. A timeout lands in the catch and
-            // shows the badge as unavailable.
+            // This uses a shorter 35 s cap than the manual check. A timeout stops rclone, lands in
+            // the catch and shows the badge as unavailable.
             using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(35));
-            await child.WaitForExitAsync(cts.Token);
+            try { await child.WaitForExitAsync(cts.Token); }
+            catch(OperationCanceledException) { if(!child.HasExited) child.Kill(true); throw; }
             await Task.WhenAll(stdout, stderr);
             // The form may be closed while rclone runs, so labels are touched only if it still
             // exists.

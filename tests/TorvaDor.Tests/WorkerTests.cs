@@ -99,13 +99,30 @@ public sealed class WorkerTests : IDisposable
     }
 
     [Fact]
-    public void CancelRequestStopsTheRun()
+    public void CancelRequestStopsTheForcedRunAndALeftoverOneDoesNotStopTheNextScheduledRun()
     {
-        home.Save(home.Settings(home.AddBase("Trade")));
+        var trade = home.AddBase("Trade");
+        home.Save(home.Settings(trade));
+        var run = Task.Run(() => Program.Main(["--run", "--confirm-offline", "--force", "--only", trade]));
+        while (!File.Exists(Path.Combine(home.Home, "manual-progress.json"))) Thread.Sleep(10);
         File.WriteAllText(Path.Combine(home.Home, "cancel.request"), "");
+        ((IAsyncResult)run).AsyncWaitHandle.WaitOne();
 
-        Assert.Equal(2, TestHome.Worker("--run", "--confirm-offline"));
+        Assert.Equal(2, run.Result);
         Assert.Equal("User cancelled the backup operation", home.Json("status.json").GetProperty("LastError").GetString());
+        Assert.Equal(0, TestHome.Worker("--run", "--confirm-offline"));
+        Assert.Equal("UPLOADED", home.Json("status.json").GetProperty("Bases")[0].GetProperty("Status").GetString());
+    }
+
+    [Fact]
+    public void ForcedRunWhoseCloudIsUnavailableEndsItsProgressInError()
+    {
+        var trade = home.AddBase("Trade");
+        home.Save(home.Settings(trade));
+        Environment.SetEnvironmentVariable("RCLONE_CONFIG_YANDEX_REMOTE", Path.Combine(home.Root, "no-disk"));
+
+        Assert.Equal(2, TestHome.Worker("--run", "--confirm-offline", "--force", "--only", trade));
+        Assert.Equal("Ошибка", home.Json("manual-progress.json").GetProperty("Stage").GetString());
     }
 
     [Fact]
