@@ -13,7 +13,8 @@ public static class BackupWorker
     private static string StateFile => Path.Combine(Home, "state.json");
     private static string SettingsFile => Path.Combine(Home, "settings.json");
     private static readonly JsonSerializerOptions Opt = new() { WriteIndented = true, PropertyNameCaseInsensitive = true };
-    // Set at the start of each run: only the window's forced run of one directory heeds its cancel file.
+    // Set at the start of each run: only the window's forced run of one directory heeds its
+    // cancel file.
     private static bool cancellable;
     private static string Safe(string name)
     {
