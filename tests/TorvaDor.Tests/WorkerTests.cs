@@ -104,7 +104,7 @@ public sealed class WorkerTests : IDisposable
         var trade = home.AddBase("Trade");
         home.Save(home.Settings(trade));
         var run = Task.Run(() => Program.Main(["--run", "--confirm-offline", "--force", "--only", trade]));
-        while (!File.Exists(Path.Combine(home.Home, "manual-progress.json"))) Thread.Sleep(10);
+        while (!run.IsCompleted && !File.Exists(Path.Combine(home.Home, "manual-progress.json"))) Thread.Sleep(10);
         File.WriteAllText(Path.Combine(home.Home, "cancel.request"), "");
         ((IAsyncResult)run).AsyncWaitHandle.WaitOne();
 
