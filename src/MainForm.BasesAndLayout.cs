@@ -197,7 +197,7 @@ public sealed partial class MainForm : Form
         try { Process.Start(psi); }
         catch(Exception ex) { MessageBox.Show(ex.Message); }
     }
-    private void UpgradeVisualLayout()
+    private void SetupWindow()
     {
         SuspendLayout();
 
@@ -250,14 +250,14 @@ public sealed partial class MainForm : Form
 
         // This runs after every page is built, so buttons created by the page setup are restyled
         // too.
-        foreach(var button in AllControls(tabs).OfType<Button>()) ImproveButton(button);
+        foreach(var button in AllControls(tabs).OfType<Button>()) StyleButton(button);
         UpdateFooter();
         root.ResumeLayout(true);
         ResumeLayout(true);
         // The badge check starts once the window is visible, so it never delays construction.
         Shown += async (_, _) => await RefreshCloudBadgeAsync();
-        progressTimer.Tick += (_, _) => UpdateModernProgressStatus();
-        ApplyApprovedDesign();
+        progressTimer.Tick += (_, _) => UpdateProgressStatus();
+        StyleTables();
     }
 
     /// <summary>

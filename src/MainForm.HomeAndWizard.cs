@@ -86,7 +86,7 @@ public sealed partial class MainForm : Form
         return input;
     }
 
-    private void UpdateModernProgressStatus()
+    private void UpdateProgressStatus()
     {
         if (stageRoadmap is null) return;
         var stage = progressStage.Text;

@@ -70,7 +70,7 @@ public sealed partial class MainForm : Form
         }
         Controls.Add(tabs);
         AddHeader();
-        UpgradeVisualLayout();
+        SetupWindow();
         PopulateFields();
         txtClient.TextChanged += ClientChanged;
     }
@@ -190,7 +190,7 @@ public sealed partial class MainForm : Form
         headerClientName.Left = Math.Max(0, header.ClientSize.Width - headerClientName.Width - 180);
     }
 
-    private static void ImproveButton(Button button)
+    private static void StyleButton(Button button)
     {
         // The copy icons are styled where they are made.
         if (Equals(button.Tag, "icon-only-copy")) return;
@@ -201,7 +201,7 @@ public sealed partial class MainForm : Form
         button.Cursor = Cursors.Hand;
     }
 
-    private void ApplyApprovedDesign()
+    private void StyleTables()
     {
         foreach (var table in AllControls(this).OfType<DataGridView>())
         {

@@ -181,7 +181,7 @@ public sealed class MainFormTests : IDisposable
 
         Assert.Equal(0, TestHome.Worker("--run", "--confirm-offline", "--force", "--only", trade));
         Private.Call(form, "PollManualProgress");
-        Private.Call(form, "UpdateModernProgressStatus");
+        Private.Call(form, "UpdateProgressStatus");
 
         Assert.Equal("☁  База Trade · Готово", Private.Field<Label>(form, "progressStage").Text);
         Assert.Equal("100%", Private.Field<Label>(form, "progressPercent").Text);
