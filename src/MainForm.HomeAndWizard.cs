@@ -409,7 +409,7 @@ public sealed partial class MainForm : Form
             }
             // A registered scheduled task does not pick up this import on its own. The user is
             // told to reinstall the schedule.
-            var systemTask = TaskSetup.Inspect("PelreRia Backup Manager");
+            var systemTask = TaskSetup.Inspect(TaskSetup.TaskName);
             if (systemTask.Presence == TaskSetup.TaskPresence.Installed)
             {
                 MessageBox.Show("Конфигурация сохранена. Задание от SYSTEM использует отдельную копию.\n" +

@@ -37,7 +37,7 @@ public sealed partial class MainForm : Form
             row.Controls.Add(new TextBox { Text = item.Item2, ReadOnly = true, Width = 585, Margin = new Padding(2, 8, 7, 0) });
             var command = item.Item2;
             var copy = new Button { Width = 42, Height = 42, Margin = new Padding(8, 3, 0, 0), Text = "", Tag = "icon-only-copy", Image = UiArtwork.Make("copy", 20, UiArtwork.Primary), ImageAlign = ContentAlignment.MiddleCenter, FlatStyle = FlatStyle.Flat, BackColor = Color.White, Cursor = Cursors.Hand, AccessibleName = "Копировать команду: " + item.Item1 };
-            copy.FlatAppearance.BorderColor = ColorTranslator.FromHtml("#D9E4F4"); copy.FlatAppearance.BorderSize = 1; new ToolTip().SetToolTip(copy, "Копировать команду");
+            copy.FlatAppearance.BorderColor = LightBorder; copy.FlatAppearance.BorderSize = 1; new ToolTip().SetToolTip(copy, "Копировать команду");
             // Each handler copies the command from its own row.
             copy.Click += (_, _) => Clipboard.SetText(command);
             row.Controls.Add(copy);
@@ -47,7 +47,7 @@ public sealed partial class MainForm : Form
     }
     private void RefreshTaskInfo()
     {
-        var snapshot = TaskSetup.Inspect("PelreRia Backup Manager");
+        var snapshot = TaskSetup.Inspect(TaskSetup.TaskName);
         taskStatusLabel.Text = "Windows: " + snapshot.Description;
         // Extra telemetry is added only when the inspection failed.
         if (snapshot.Presence == TaskSetup.TaskPresence.Unavailable)
