@@ -142,9 +142,9 @@ public static class BackupWorker
     }
     private static async Task<bool> IsCloudFile(string rclone, string config, CloudVersion v)
     {
-        var x = await RunCmd(rclone, ["lsjson", v.Remote, "--config", config], TimeSpan.FromMinutes(2), null);
-        if (x.Exit != 0) return false;
-        try { return JsonSize(x.Output) == v.ArchiveBytes; } catch { return false; }
+        var listing = await RunCmd(rclone, ["lsjson", v.Remote, "--config", config], TimeSpan.FromMinutes(2), null);
+        if (listing.Exit != 0) return false;
+        try { return JsonSize(listing.Output) == v.ArchiveBytes; } catch { return false; }
     }
     private static void WriteInventory(BackupSettings cfg, Dictionary<string, CloudRecord> state,
         Dictionary<string, string> currentStatus, string path)
@@ -184,9 +184,8 @@ public static class BackupWorker
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         wb.SaveAs(path);
     }
-    public static async Task<int> ExecuteAsync(bool dryRun, bool explicitOffline, string onlyDir = "", bool force = false)
+    public static async Task<int> ExecuteAsync(bool dryRun, bool explicitOffline, string onlyDirectory = "", bool force = false)
     {
-        string? onlyDirectory = onlyDir;
         Directory.CreateDirectory(Home);
         FileStream lockStream;
         try
@@ -214,10 +213,9 @@ public static class BackupWorker
             BackupSettings cfg = File.Exists(SettingsFile) ? JsonSerializer.Deserialize<BackupSettings>(File.ReadAllText(SettingsFile), Opt) ?? new() : new();
             Dictionary<string, CloudRecord> state = File.Exists(StateFile) ? JsonSerializer.Deserialize<Dictionary<string, CloudRecord>>(File.ReadAllText(StateFile), Opt) ?? new() : new();
             Dictionary<string, string> currentStatus = new();
-            string startedAt = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
             summary = new()
             {
-                Client = cfg.Client, Source = Home, StartedAt = startedAt,
+                Client = cfg.Client, Source = Home, StartedAt = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"),
                 SelectedCount = cfg.Bases.Count(b => b.Enabled)
             };
             BackupReport.Save(Home, summary);
@@ -239,8 +237,8 @@ public static class BackupWorker
             // tool and cloud check.
             if (!dryRun && !explicitOffline) throw new InvalidOperationException("--confirm-offline required");
             if (!dryRun && (!File.Exists(cfg.RcloneExe) || !File.Exists(cfg.RcloneConfig))) throw new FileNotFoundException("Missing rclone authorization");
-            string sz = Environment.GetEnvironmentVariable("PELRERIA_7ZIP_EXE") ?? @"C:\Program Files\7-Zip\7z.exe";
-            if (!dryRun && !File.Exists(sz)) throw new FileNotFoundException("Missing 7-Zip");
+            string sevenZip = Environment.GetEnvironmentVariable("PELRERIA_7ZIP_EXE") ?? @"C:\Program Files\7-Zip\7z.exe";
+            if (!dryRun && !File.Exists(sevenZip)) throw new FileNotFoundException("Missing 7-Zip");
             // Authorisation is checked once before any base is processed, so a broken remote fails
             // the whole run as FATAL.
             if (!dryRun) { var about = await RunCmd(cfg.RcloneExe, ["about", "yandex:", "--config", cfg.RcloneConfig, "--json", "--retries", "2"], TimeSpan.FromMinutes(2), null); if (about.Exit != 0) throw new IOException("Yandex unavailable: " + about.Output); }
@@ -297,10 +295,10 @@ public static class BackupWorker
                     Directory.CreateDirectory(cfg.TempFolder); var drive = new DriveInfo(Path.GetPathRoot(zip)!); if (drive.AvailableFreeSpace < expectedBytes + (2L << 30)) throw new IOException("Not enough temporary disk space");
                     Log("ARCHIVE " + b.Name);
                     if (ownsProgress) ProgressWriter.Update("Архивация", 0, "Создаём ZIP...");
-                    var z = await RunCmd(sz, ["a", "-tzip", "-mx=3", "-y", "-bsp1", "-bso0", zip, file], TimeSpan.FromHours(5),
-                        ownsProgress ? (pct, detail) => ProgressWriter.Update("Архивация", pct, detail) : null); if (z.Exit != 0) throw new IOException("7z archive error " + z.Output);
+                    var archive = await RunCmd(sevenZip, ["a", "-tzip", "-mx=3", "-y", "-bsp1", "-bso0", zip, file], TimeSpan.FromHours(5),
+                        ownsProgress ? (pct, detail) => ProgressWriter.Update("Архивация", pct, detail) : null); if (archive.Exit != 0) throw new IOException("7z archive error " + archive.Output);
                     if (ownsProgress) ProgressWriter.Update("Проверка ZIP", null, "Проверяем целостность архива...");
-                    var test = await RunCmd(sz, ["t", zip], TimeSpan.FromHours(3), null); if (test.Exit != 0) throw new IOException("7z test error " + test.Output);
+                    var test = await RunCmd(sevenZip, ["t", zip], TimeSpan.FromHours(3), null); if (test.Exit != 0) throw new IOException("7z test error " + test.Output);
                     // The database must still have the size and UTC write time captured before
                     // archiving. Otherwise the archive may mix two states, so it is rejected, and
                     // the finally block deletes it.
