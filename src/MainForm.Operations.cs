@@ -20,8 +20,7 @@ public sealed partial class MainForm : Form
         panel.Controls.Add(new Label { Text = "Подключение Яндекс.Диска через rclone", AutoSize = true, Font = new Font("Segoe UI", 13F, FontStyle.Bold), Margin = new Padding(10) });
         BuildRcloneWizard(panel);
         var help = "1. Установите rclone с https://rclone.org/downloads/\r\n2. Запустите rclone config. Выберите n → имя yandex → тип yandex.\r\n3. Оставьте client_id и client_secret пустыми; advanced config — n.\r\n4. Выберите авторизацию через браузер (y), войдите в Яндекс и подтвердите доступ.\r\n5. Сохраните подключение (y), затем выход (q).\r\n6. На сервере с заблокированным OAuth-портом авторизуйте rclone на ПК, перенесите rclone.conf защищённо.\r\n7. Не отправляйте токены в чат. Ограничьте ACL конфигурации для администратора и системной учётки.\r\n8. Проверьте доступность через кнопку на вкладке Яндекс.Диск.\r\n9. Если порт 53682 занят или зарезервирован, сначала проверьте его.\r\n10. В PowerShell администратора можно перезапустить HNS (команда ниже). Внимание: Docker, WSL и виртуальные сети могут временно отключиться.";
-        var t = new TextBox { Multiline = true, ReadOnly = true, Width = 1000, Height = 260, Text = help, ScrollBars = ScrollBars.Vertical, Font = new Font("Segoe UI", 10F) };
-        panel.Controls.Add(t);
+        panel.Controls.Add(new TextBox { Multiline = true, ReadOnly = true, Width = 1000, Height = 260, Text = help, ScrollBars = ScrollBars.Vertical, Font = new Font("Segoe UI", 10F) });
 
         foreach (var item in new (string, string)[] {
             ("Настройка подключения", @"C:\Tools\rclone\rclone.exe config"),
@@ -35,11 +34,10 @@ public sealed partial class MainForm : Form
             var row = new FlowLayoutPanel { Width = 1010, Height = 53, WrapContents = false };
             row.Controls.Add(new Label { Text = item.Item1, Width = 215, Height = 37, TextAlign = ContentAlignment.MiddleLeft });
             row.Controls.Add(new TextBox { Text = item.Item2, ReadOnly = true, Width = 585, Margin = new Padding(2, 8, 7, 0) });
-            var command = item.Item2;
             var copy = new Button { Width = 42, Height = 42, Margin = new Padding(8, 3, 0, 0), Text = "", Tag = "icon-only-copy", Image = UiArtwork.Make("copy", 20, UiArtwork.Primary), ImageAlign = ContentAlignment.MiddleCenter, FlatStyle = FlatStyle.Flat, BackColor = Color.White, Cursor = Cursors.Hand, AccessibleName = "Копировать команду: " + item.Item1 };
             copy.FlatAppearance.BorderColor = LightBorder; copy.FlatAppearance.BorderSize = 1; new ToolTip().SetToolTip(copy, "Копировать команду");
             // Each handler copies the command from its own row.
-            copy.Click += (_, _) => Clipboard.SetText(command);
+            copy.Click += (_, _) => Clipboard.SetText(item.Item2);
             row.Controls.Add(copy);
             panel.Controls.Add(row);
         }
