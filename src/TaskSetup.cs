@@ -8,7 +8,6 @@ using System.Text.Json;
 
 namespace TorvaDor;
 
-#region Настройки
 public static class TaskSetup
 {
     public enum TaskPresence { Installed, NotFound, AccessDenied, Unavailable }
@@ -249,4 +248,3 @@ public static class TaskTelemetry
                $"занято {run.BusyCount}, ошибок {run.FailedCount}" + (run.LastError.Length > 0 ? " · " + run.LastError : "");
     }
 }
-#endregion
