@@ -375,12 +375,12 @@ public static class BackupWorker
                 // The catalogue is built after all bases, using the statuses from this run. An
                 // upload or size mismatch counts as an error but is not fatal.
                 string localXlsx = Path.Combine(Home, "Каталог_баз.xlsx"); WriteInventory(cfg, state, currentStatus, localXlsx);
-                var xup = await RunCmd(cfg.RcloneExe, ["copyto", localXlsx, yadisk + "/Каталог_баз.xlsx", "--config", cfg.RcloneConfig, "--retries", "3"], TimeSpan.FromMinutes(5), null);
-                if (xup.Exit != 0) { errors++; Log("EXCEL UPLOAD FAILED " + xup.Output); }
+                var excelUpload = await RunCmd(cfg.RcloneExe, ["copyto", localXlsx, yadisk + "/Каталог_баз.xlsx", "--config", cfg.RcloneConfig, "--retries", "3"], TimeSpan.FromMinutes(5), null);
+                if (excelUpload.Exit != 0) { errors++; Log("EXCEL UPLOAD FAILED " + excelUpload.Output); }
                 else
                 {
-                    var xremote = new CloudVersion { Remote = yadisk + "/Каталог_баз.xlsx", ArchiveBytes = new FileInfo(localXlsx).Length };
-                    if (!await IsCloudFile(cfg.RcloneExe, cfg.RcloneConfig, xremote)) { errors++; Log("EXCEL VERIFY FAILED"); }
+                    var excelRemote = new CloudVersion { Remote = yadisk + "/Каталог_баз.xlsx", ArchiveBytes = new FileInfo(localXlsx).Length };
+                    if (!await IsCloudFile(cfg.RcloneExe, cfg.RcloneConfig, excelRemote)) { errors++; Log("EXCEL VERIFY FAILED"); }
                     else Log("EXCEL UPLOADED " + cfg.Bases.Count + " registered bases");
                 }
             }

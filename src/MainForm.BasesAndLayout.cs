@@ -20,13 +20,13 @@ public sealed partial class MainForm : Form
     {
         // Pending field edits are saved first so the client name checked below is current.
         SaveFields();
-        var registry = new List<string>();
+        var starterLists = new List<string>();
         string roaming = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
         string common = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
         foreach(string appData in new[] { roaming, common })
         {
             string dir = Path.Combine(appData, "1C", "1CEStart");
-            if(Directory.Exists(dir)) registry.AddRange(Directory.GetFiles(dir, "*.v8i"));
+            if(Directory.Exists(dir)) starterLists.AddRange(Directory.GetFiles(dir, "*.v8i"));
         }
         int added = 0;
         // "Новый клиент" and "н" are treated as unset. The header shows "н" for a blank client.
@@ -34,7 +34,7 @@ public sealed partial class MainForm : Form
         // Lookups ignore case. Settings must not already hold two directories differing only in
         // case, or ToDictionary throws.
         var existing = settings.Bases.ToDictionary(x => x.Directory, StringComparer.OrdinalIgnoreCase);
-        foreach(string file in registry.Distinct(StringComparer.OrdinalIgnoreCase))
+        foreach(string file in starterLists.Distinct(StringComparer.OrdinalIgnoreCase))
         {
             Log("Читаю список 1С: " + file);
             string currentName = "";
